@@ -38,9 +38,9 @@ namespace Priderix.Model
         {
             switch (proxyType)
             {
-                case ProxyType.None:
+                case ProxyType.NoProxy:
                     { commandLine.AppendSwitch("no-proxy-server"); break; }
-                case ProxyType.System:
+                case ProxyType.AutoDetect:
                     { commandLine.AppendSwitch("winhttp-proxy-resolver"); break; }
                 case ProxyType.Manual:
                     {

@@ -165,19 +165,11 @@ namespace WindowsPriderix.Exceptions
         private static IgnoredExceprionHandler GetIgnoredExceptionHandler(ExceptionDescription exd)
         {
             Type type = exd.ExceptionObject.GetType();
-            IgnoredExceprionHandler result;
-            // first check if there's direct handler
-            if (!_ignoredExceptions.TryGetValue(type, out result))
+            IgnoredExceprionHandler result = null;
+            // first check if there's direct handler, otherwise look for the nearest parent type
+            while (type != null && !_ignoredExceptions.TryGetValue(type, out result))
             {
-                // Otherwise, look for a parent type
-                foreach (var pair in _ignoredExceptions)
-                {
-                    if (type.IsSubclassOf(pair.Key))
-                    {
-                        result = pair.Value;
-                        break;
-                    }
-                }
+                type = type.BaseType;
             }
             return result;
         }

@@ -125,7 +125,7 @@ namespace Priderix.Controls
 
         /// <summary>
         /// Pop-ups matching any HandledExternalLinks substring stay inside Chromium; all others are
-        /// cancelled here.
+        /// cancelled here and go to BrowserOpenExternalLink, or to the shell when it has no listener.
         /// </summary>
         protected override void OnBeforePopup(BeforePopupEventArgs e)
         {
@@ -136,6 +136,20 @@ namespace Priderix.Controls
             }
             e.Handled = true;
             Uri target;
+            var openExternalLink = BrowserOpenExternalLink;
+            if (openExternalLink != null && Uri.TryCreate(e.TargetUrl, UriKind.Absolute, out target))
+            {
+                var openExternalLinkEventArgs = new BrowserOpenExternalLinkEventArgs(target, Source);
+                if (!InvokeRequired)
+                {
+                    openExternalLink(this, openExternalLinkEventArgs);
+                }
+                else
+                {
+                    Invoke(openExternalLink, this, openExternalLinkEventArgs);
+                }
+                return;
+            }
             // Only http, https and mailto targets are handed to the shell; other schemes are
             // dropped silently.
             if (Uri.TryCreate(e.TargetUrl.ToString(), UriKind.Absolute, out target)
@@ -258,7 +272,11 @@ namespace Priderix.Controls
             }
             set
             {
-                LoadURL(value.ToString());
+                // A null Source, as the designer sets, loads nothing.
+                if (value != null)
+                {
+                    LoadURL(value.ToString());
+                }
             }
         }
 
