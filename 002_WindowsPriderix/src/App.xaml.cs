@@ -50,6 +50,7 @@ namespace WindowsPriderix
             // Registering for the Exception base type sends every unhandled exception to
             // NotifyException.
             WindowsPriderix.Exceptions.UnhandledExceptionsReporter.AddIgnoredException(typeof(Exception), new UnhandledExceptionsReporter.IgnoredExceprionHandler(NotifyException));
+            UnhandledExceptionsReporter.ExceptionHandlersRegistred = true;
 
             externalLinkHandlingConfiguration = new HardcodedExternalLinkHandlingConfiguration();
 

@@ -1,10 +1,9 @@
 using System;
 using System.Windows;
-using Awesomium.Core;
-using WindowsPriderix.Services;
+using WindowsPriderix.Services.BrowserServices;
 using WindowsPriderix.Services.Contracts;
 
-namespace WindowsPriderix
+namespace Priderix.Windows.Windows
 {
     public partial class ChildWindow : IChildWindow
     {
@@ -13,7 +12,7 @@ namespace WindowsPriderix
             InitializeComponent();
             // External link requests from the embedded browser are passed on through
             // ShowCreatedWebView.
-            webControl.OpenExternalLink += webControl_ShowCreatedWebView;
+            webControl.BrowserOpenExternalLink += webControl_ShowCreatedWebView;
         }
 
         protected override void OnClosed(EventArgs e)
@@ -34,7 +33,7 @@ namespace WindowsPriderix
                 "Source",
                 typeof(Uri),
                 typeof(ChildWindow),
-                new UIPropertyMetadata(null));
+                new UIPropertyMetadata(null, (d, e) => ((ChildWindow)d).webControl.Source = (Uri)e.NewValue));
 
         /// <summary>
         /// Outside code can only read NativeView; only this assembly can set it.
@@ -55,19 +54,25 @@ namespace WindowsPriderix
         /// Holds the listener for external links; the window raises no event of its own.
         /// </summary>
         public static readonly DependencyProperty ShowCreatedWebViewProperty = DependencyProperty.Register("ShowCreatedWebView",
-                typeof(OpenExternalLinkEventHandler),
+                typeof(EventHandler<BrowserOpenExternalLinkEventArgs>),
                 typeof(ChildWindow));
 
-        public OpenExternalLinkEventHandler ShowCreatedWebView
+        public EventHandler<BrowserOpenExternalLinkEventArgs> ShowCreatedWebView
         {
-            get { return (OpenExternalLinkEventHandler)GetValue(ShowCreatedWebViewProperty); }
+            get { return (EventHandler<BrowserOpenExternalLinkEventArgs>)GetValue(ShowCreatedWebViewProperty); }
             set { SetValue(ShowCreatedWebViewProperty, value); }
         }
 
-        void webControl_ShowCreatedWebView(object sender, OpenExternalLinkEventArgs e)
+        void webControl_ShowCreatedWebView(object sender, BrowserOpenExternalLinkEventArgs e)
         {
             // If no handler is assigned, the link request is dropped.
             if (ShowCreatedWebView != null) ShowCreatedWebView(sender, e);
+        }
+
+        public ILoggingService Log
+        {
+            get { return webControl.Log; }
+            set { webControl.Log = value; }
         }
     }
 }

@@ -5,6 +5,7 @@ using System.IO;
 using System.Windows;
 using Microsoft.Win32;
 using WindowsPriderix.Services.Contracts;
+using Keys = System.Windows.Forms.Keys;
 
 namespace WindowsPriderix.Services
 {

@@ -1,6 +1,7 @@
 using System.Windows.Input;
 using WindowsPriderix.Services.Contracts;
 using Key = System.Windows.Input.Key;
+using Keys = System.Windows.Forms.Keys;
 
 namespace WindowsPriderix.Services
 {

@@ -1,5 +1,6 @@
 using WindowsPriderix.Services.Contracts;
 using Key = System.Windows.Input.Key;
+using Keys = System.Windows.Forms.Keys;
 
 namespace WindowsPriderix.Services
 {
