@@ -43,7 +43,7 @@ namespace Xilium.CefGlue.WindowsForms
                 Title = title;
                 OnTitleChanged(new TitleChangedEventArgs(title));
             };
-            browser.LoadEnd = frame => OnLoadEnd(new LoadEndEventArgs(frame, 200));
+            browser.LoadEnd = frame => OnLoadEnd(new LoadEndEventArgs(frame));
             Browser = browser;
             OnBrowserAfterCreated(browser);
         }
@@ -112,15 +112,12 @@ namespace Xilium.CefGlue.WindowsForms
 
     public sealed class LoadEndEventArgs : EventArgs
     {
-        public LoadEndEventArgs(CefFrame frame, int httpStatusCode)
+        public LoadEndEventArgs(CefFrame frame)
         {
             Frame = frame;
-            HttpStatusCode = httpStatusCode;
         }
 
         public CefFrame Frame { get; private set; }
-
-        public int HttpStatusCode { get; private set; }
     }
 
     public sealed class AddressChangedEventArgs : EventArgs
