@@ -1,5 +1,5 @@
 // Stand-in for the Chromium engine's Windows Forms control (Xilium.CefGlue.WindowsForms): it
-// creates its browser with its window handle and hands the browser's callbacks to its On* methods.
+// creates its browser once its window handle exists and hands the browser's callbacks to its On* methods.
 // It draws nothing.
 using System;
 using System.Windows.Forms;
@@ -31,7 +31,7 @@ namespace Xilium.CefGlue.WindowsForms
                 return;
             }
             _client = CreateWebClient();
-            var browser = new CefBrowser(Handle);
+            var browser = new CefBrowser();
             browser.LoadStart = frame => OnLoadStart(new LoadStartEventArgs(frame));
             browser.AddressChanged = frame =>
             {

@@ -59,10 +59,10 @@ namespace Xilium.CefGlue
         private int _index = -1;
         private int _navigation;
 
-        internal CefBrowser(IntPtr windowHandle)
+        internal CefBrowser()
         {
             _mainFrame = new CefFrame(this);
-            _host = new CefBrowserHost(windowHandle);
+            _host = new CefBrowserHost();
         }
 
         internal Action<CefFrame> LoadStart;
@@ -169,13 +169,6 @@ namespace Xilium.CefGlue
     public sealed class CefBrowserHost
     {
         private double _zoomLevel;
-
-        internal CefBrowserHost(IntPtr windowHandle)
-        {
-            WindowHandle = windowHandle;
-        }
-
-        public IntPtr WindowHandle { get; private set; }
 
         public bool HasFocus { get; private set; }
 
