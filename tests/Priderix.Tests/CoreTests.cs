@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using OutlookPriderixADX.Forms;
@@ -95,6 +96,12 @@ namespace Priderix.Tests
             var browserService = new XiliumBrowserService(webControl, TestSupport.Log, () => childWindow = new ChildWindow());
             browserService.Initialize(configuration.GetStartupPriderixUri());
 
+            // A foreign host whose name only holds the service's domain goes to the system.
+            TestSupport.ExpectOpened("mailto:team@mail.notpriderix.com");
+            TestSupport.Popup(webControl, "mailto:team@mail.notpriderix.com");
+            Assert.Null(childWindow);
+            Assert.True(TestSupport.Opened("mailto:team@mail.notpriderix.com"));
+
             var link = new Uri("https://win.priderix.com/tasks/7?view=full");
             Assert.True(TestSupport.Popup(webControl, link.AbsoluteUri).Handled);
 
@@ -140,6 +147,11 @@ namespace Priderix.Tests
 
             Assert.True(TestSupport.WaitFor(() => webControl.Browser.GetMainFrame().LastJavaScript != null));
             Assert.Equal("addOutlookEmail({\"outlook_id\":\"AAMk-9\",\"subject\":\"Plan\"});", webControl.Browser.GetMainFrame().LastJavaScript);
+
+            // The load's two DOM-ready calls send it once, on this, the window's thread.
+            TestSupport.WaitFor(() => false, 1500);
+            var sent = TestSupport.Log.GetLogDump().Split('\n').Where(line => line.Contains("Send script(addOutlookEmail)"));
+            Assert.Contains("[" + (Thread.CurrentThread.Name ?? Thread.CurrentThread.ManagedThreadId.ToString()) + "]", Assert.Single(sent));
         }
 
         [Fact]

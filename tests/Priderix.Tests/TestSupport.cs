@@ -51,9 +51,9 @@ namespace Priderix.Tests
             return WaitFor(() => File.Exists(OpenedLog) && File.ReadAllLines(OpenedLog).Contains(address));
         }
 
-        public static bool WaitFor(Func<bool> condition)
+        public static bool WaitFor(Func<bool> condition, int timeout = 5000)
         {
-            for (var waited = 0; waited < 5000; waited += 50)
+            for (var waited = 0; waited < timeout; waited += 50)
             {
                 if (condition())
                 {

@@ -109,7 +109,7 @@ namespace WindowsPriderix.Services
                 ((uri.Host.Equals("win.priderix.com", StringComparison.InvariantCultureIgnoreCase) ||
                 uri.Host.Equals("outlook.priderix.com", StringComparison.InvariantCultureIgnoreCase)) &&
                 string.IsNullOrEmpty(uri.Query) ||
-                !uri.Host.ToLower().Contains("priderix.com")))
+                !uri.Host.EndsWith(".priderix.com", StringComparison.InvariantCultureIgnoreCase)))
             {
                 if (!IsSystemBrowserScheme(uri))
                 {

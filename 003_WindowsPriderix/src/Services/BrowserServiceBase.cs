@@ -126,7 +126,7 @@ namespace WindowsPriderix.Services
                         {
                             AddItem(outlookDataToProcess);
                         }
-                    });
+                    }, TaskScheduler.FromCurrentSynchronizationContext());
                 }
             };
 
@@ -170,7 +170,7 @@ namespace WindowsPriderix.Services
                 (url.Host.Equals("win.priderix.com", StringComparison.InvariantCultureIgnoreCase) ||
                 url.Host.Equals("outlook.priderix.com", StringComparison.InvariantCultureIgnoreCase)) &&
                 string.IsNullOrEmpty(url.Query) ||
-                !url.Host.ToLower().Contains("priderix.com"))
+                !url.Host.EndsWith(".priderix.com", StringComparison.InvariantCultureIgnoreCase))
             {
                 if (!IsExternalLinkScheme(url))
                 {
