@@ -48,7 +48,8 @@ public static class ApplicationRunningHelper
         private static extern int NtQueryInformationProcess(IntPtr processHandle, int processInformationClass, ref ParentProcessUtilities processInformation, int processInformationLength, out int returnLength);
 
         /// <summary>
-        /// Returns null when no process has this id or it has already exited.
+        /// Returns null when no process has this id, it has already exited or its handle cannot be
+        /// opened.
         /// </summary>
         public static Process GetParentProcess(int id)
         {
@@ -58,6 +59,14 @@ public static class ApplicationRunningHelper
                 return ParentProcessUtilities.GetParentProcess(processById.Handle);
             }
             catch (InvalidOperationException)
+            {
+                return null;
+            }
+            catch (ArgumentException)
+            {
+                return null;
+            }
+            catch (Win32Exception)
             {
                 return null;
             }
@@ -119,13 +128,13 @@ public static class ApplicationRunningHelper
         Process[] processesByName = Process.GetProcessesByName(currentProcess.ProcessName);
         // Drops processes whose parent is this process, so helper processes started by this copy
         // are not taken for another running copy; processes whose parent can't be found are
-        // dropped too.
+        // kept.
         processesByName = processesByName.Where(x =>
         {
             Process parentProcess = ParentProcessUtilities.GetParentProcess(x.Id);
             if (parentProcess == null)
             {
-                return false;
+                return true;
             }
             return parentProcess.Id != currentProcess.Id;
         }).ToArray();

@@ -185,12 +185,12 @@ namespace WindowsPriderix
             priderixController.Initialize( );
 
             double scalingFactor = configurationService.GetScalingFactor();
-            // A stored factor below -0.99 means none has been chosen yet, so one is detected and
-            // stored. The local value is not re-read, so the detected factor is applied only from
-            // the next start, and this run logs the negative value.
+            // A stored factor below -0.99 means none has been chosen yet, so one is detected,
+            // stored and applied.
             if ( scalingFactor < -0.99 )
             {
                 ConfigureScalingFactor(configurationService, loggingService);
+                scalingFactor = configurationService.GetScalingFactor();
             }
             if(scalingFactor > -0.99)
             {

@@ -145,5 +145,14 @@ namespace Priderix.Tests
             Assert.Contains("RCPT TO:<crash-reports@mail.example>", received.Result);
             Assert.Contains("Subject: Report 2", received.Result);
         }
+
+        [Fact]
+        public void ParentOfAProcessThatHasEndedIsNone()
+        {
+            var ended = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("true") { UseShellExecute = false });
+            ended.WaitForExit();
+
+            Assert.Null(ApplicationRunningHelper.ParentProcessUtilities.GetParentProcess(ended.Id));
+        }
     }
 }
