@@ -22,6 +22,18 @@ namespace Xilium.CefGlue
         {
             return Visit(cookie, count, total, out delete);
         }
+
+        /// <summary>
+        /// Called when the engine lets go of the visitor, once the visit is over.
+        /// </summary>
+        protected virtual void Dispose(bool disposing)
+        {
+        }
+
+        internal void Release()
+        {
+            Dispose(true);
+        }
     }
 
     public abstract class CefCompletionCallback
@@ -66,7 +78,7 @@ namespace Xilium.CefGlue
         }
 
         /// <summary>
-        /// The visitor is not called at all when the store is empty.
+        /// The visitor is not called at all when the store is empty; it is released at the end.
         /// </summary>
         public bool VisitAllCookies(CefCookieVisitor visitor)
         {
@@ -91,6 +103,7 @@ namespace Xilium.CefGlue
                     break;
                 }
             }
+            visitor.Release();
             return true;
         }
     }

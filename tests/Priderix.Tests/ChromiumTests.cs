@@ -143,6 +143,20 @@ namespace Priderix.Tests
             store.SetCookie("https://win.tasks.example/", new CefCookie { Name = "theme", Value = "dark" });
 
             Assert.Equal("s-1", TestSupport.LiveBrowser().GetCookie("session").Result);
+
+            // A user with no cookie at all, in a data folder of their own.
+            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", TempPath("no-cookies"));
+            try
+            {
+                var none = TestSupport.LiveBrowser().GetCookie("session");
+                Assert.True(none.Wait(5000));
+                Assert.Null(none.Result);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            }
         }
 
         [Fact]

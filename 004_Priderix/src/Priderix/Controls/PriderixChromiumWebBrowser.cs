@@ -329,8 +329,8 @@ namespace Priderix.Controls
         public ILoggingService Log { get; set; }
 
         /// <summary>
-        /// The task completes when the visitor reports its last cookie; if the store refuses the
-        /// visit it fails instead.
+        /// The task completes when the visitor reports its last cookie, or none; if the store
+        /// refuses the visit it fails instead.
         /// </summary>
         public Task<string> GetCookie(string key)
         {
@@ -345,7 +345,7 @@ namespace Priderix.Controls
             {
                 // Returns null when no cookie has the given name.
                 var result = cookies.Any(cookieSelector) ? cookies.First(cookieSelector).Value : null;
-                taskCompletionSource.SetResult(result);
+                taskCompletionSource.TrySetResult(result);
             };
 
             if (!store.VisitAllCookies(cookieVisitor))
@@ -413,6 +413,17 @@ namespace Priderix.Controls
             // Leaves every cookie in the store and asks to keep visiting.
             delete = false;
             return true;
+        }
+
+        /// <summary>
+        /// The store never calls Visit when it holds no cookies, so the empty set is reported when
+        /// the visitor is released.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (Cookies == null)
+                OnOnVisitCompleted(new Dictionary<string, string>());
+            base.Dispose(disposing);
         }
 
         public event Action<IDictionary<string, string>> OnVisitCompleted;
