@@ -13,8 +13,9 @@ using Xunit;
 namespace Priderix.Tests
 {
     /// <summary>
-    /// Chromium start-up (001), the Chromium control and its client (004), the Outlook child
-    /// window (004), on the engine's stand-in.
+    /// Chromium start-up (Priderix.Model), the Chromium control and its client
+    /// (Priderix.Controls), the Outlook child window (OutlookPriderixADX), on the engine's
+    /// stand-in.
     /// </summary>
     public class ChromiumTests
     {

@@ -14,7 +14,7 @@ using Xunit;
 namespace Priderix.Tests
 {
     /// <summary>
-    /// The core library (003): controller, browser service, crash reports, process link.
+    /// The core library (WindowsPriderix.Common): controller, browser service, crash reports, process link.
     /// </summary>
     public class CoreTests
     {

@@ -12,7 +12,7 @@ using Keys = System.Windows.Forms.Keys;
 namespace Priderix.Tests
 {
     /// <summary>
-    /// The desktop program's settings, hot keys and crash mail (002), as the program uses them.
+    /// The desktop program's settings, hot keys and crash mail (WindowsPriderix), as the program uses them.
     /// </summary>
     public class DesktopTests
     {
