@@ -1,8 +1,4 @@
-using Xilium.CefGlue;
 using Xilium.CefGlue.WindowsForms;
-using System;
-using System.Diagnostics;
-using System.Collections.Generic;
 
 namespace Priderix.Controls
 {
@@ -152,7 +148,7 @@ namespace Priderix.Controls
             }
             // Only http, https and mailto targets are handed to the shell; other schemes are
             // dropped silently.
-            if (Uri.TryCreate(e.TargetUrl.ToString(), UriKind.Absolute, out target)
+            if (Uri.TryCreate(e.TargetUrl, UriKind.Absolute, out target)
                 && (target.Scheme == Uri.UriSchemeHttp
                     || target.Scheme == Uri.UriSchemeHttps
                     || target.Scheme == Uri.UriSchemeMailto))
@@ -197,7 +193,7 @@ namespace Priderix.Controls
                     Invoke(this.BrowserBeginNavigation, this, beginNavigationEventArgs);
                 }
              
-                if (beginNavigationEventArgs.Cancel == true)
+                if (beginNavigationEventArgs.Cancel)
                 {
                     // A cancelled navigation is undone by stepping back in history rather than
                     // stopping the load.
@@ -341,7 +337,7 @@ namespace Priderix.Controls
             var store = CefCookieManager.Create(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Priderix\Windows\Cache"), true, null);
 
             var cookieVisitor = new PriderixCookieVisitor();
-            cookieVisitor.OnVisitCompleted += cookies =>
+            cookieVisitor.VisitCompleted += cookies =>
             {
                 // Returns null when no cookie has the given name.
                 var result = cookies.Any(cookieSelector) ? cookies.First(cookieSelector).Value : null;
@@ -408,7 +404,7 @@ namespace Priderix.Controls
 
             // count is zero-based, so the last cookie arrives at count == total - 1.
             if (count >= (total-1))
-                OnOnVisitCompleted(Cookies);
+                OnVisitCompleted(Cookies);
 
             // Leaves every cookie in the store and asks to keep visiting.
             delete = false;
@@ -422,16 +418,16 @@ namespace Priderix.Controls
         protected override void Dispose(bool disposing)
         {
             if (Cookies == null)
-                OnOnVisitCompleted(new Dictionary<string, string>());
+                OnVisitCompleted(new Dictionary<string, string>());
             base.Dispose(disposing);
         }
 
-        public event Action<IDictionary<string, string>> OnVisitCompleted;
+        public event Action<IDictionary<string, string>> VisitCompleted;
 
-        protected virtual void OnOnVisitCompleted(IDictionary<string, string> obj)
+        protected virtual void OnVisitCompleted(IDictionary<string, string> cookies)
         {
-            Action<IDictionary<string, string>> handler = OnVisitCompleted;
-            if (handler != null) handler(obj);
+            Action<IDictionary<string, string>> handler = VisitCompleted;
+            if (handler != null) handler(cookies);
         }
     }
 }
