@@ -55,8 +55,8 @@ public static class ApplicationRunningHelper
         {
             try
             {
-                Process processById = Process.GetProcessById(id);
-                return ParentProcessUtilities.GetParentProcess(processById.Handle);
+                Process process = Process.GetProcessById(id);
+                return GetParentProcess(process.Handle);
             }
             catch (InvalidOperationException)
             {
@@ -75,13 +75,13 @@ public static class ApplicationRunningHelper
         public static Process GetParentProcess(IntPtr handle)
         {
             ParentProcessUtilities parentProcessUtilities = default(ParentProcessUtilities);
-            int num;
+            int returnLength;
             // Class 0 asks for basic process information; a nonzero status is turned into a
             // Win32Exception.
-            int num2 = ParentProcessUtilities.NtQueryInformationProcess(handle, 0, ref parentProcessUtilities, Marshal.SizeOf((object)parentProcessUtilities), out num);
-            if (num2 != 0)
+            int status = NtQueryInformationProcess(handle, 0, ref parentProcessUtilities, Marshal.SizeOf(parentProcessUtilities), out returnLength);
+            if (status != 0)
             {
-                throw new Win32Exception(num2);
+                throw new Win32Exception(status);
             }
             try
             {
@@ -111,7 +111,7 @@ public static class ApplicationRunningHelper
     private static bool alreadyRunningWindowFound;
 
     [DllImport("User32.dll")]
-    private static extern bool EnumWindows(ApplicationRunningHelper.EnumWindowProc ewp, int processID);
+    private static extern bool EnumWindows(EnumWindowProc ewp, int processID);
 
     [DllImport("User32.dll")]
     private static extern int GetWindowThreadProcessId(IntPtr hWnd, out int pProcessID);
@@ -150,16 +150,16 @@ public static class ApplicationRunningHelper
                 IntPtr mainWindowHandle = processesByName[i].MainWindowHandle;
                 if (mainWindowHandle != IntPtr.Zero)
                 {
-                    ApplicationRunningHelper.SetForegroundWindow(mainWindowHandle);
-                    NativeMethods.PostMessage(mainWindowHandle, ApplicationRunningHelper.PriderixShowMessage, IntPtr.Zero, IntPtr.Zero);
+                    SetForegroundWindow(mainWindowHandle);
+                    NativeMethods.PostMessage(mainWindowHandle, PriderixShowMessage, IntPtr.Zero, IntPtr.Zero);
                     return true;
                 }
                 // Without a main window handle, for example while the other copy is hidden or
                 // minimized to tray, its top-level windows are searched by title instead; the flag
                 // is reset first because the callback only ever sets it.
-                ApplicationRunningHelper.alreadyRunningWindowFound = false;
-                ApplicationRunningHelper.EnumWindows(new ApplicationRunningHelper.EnumWindowProc(ApplicationRunningHelper.WindowEnumerated), processesByName[i].Id);
-                if (ApplicationRunningHelper.alreadyRunningWindowFound)
+                alreadyRunningWindowFound = false;
+                EnumWindows(new EnumWindowProc(WindowEnumerated), processesByName[i].Id);
+                if (alreadyRunningWindowFound)
                 {
                     return true;
                 }
@@ -170,22 +170,22 @@ public static class ApplicationRunningHelper
 
     private static bool WindowEnumerated(IntPtr hWnd, int processID)
     {
-        int num;
-        ApplicationRunningHelper.GetWindowThreadProcessId(hWnd, out num);
-        if (num != processID)
+        int windowProcessId;
+        GetWindowThreadProcessId(hWnd, out windowProcessId);
+        if (windowProcessId != processID)
         {
             return true;
         }
         // Titles are read up to 100 characters, so a longer title is cut off and can fail the
         // suffix match.
         StringBuilder stringBuilder = new StringBuilder(100);
-        ApplicationRunningHelper.GetWindowText(hWnd, stringBuilder, 100);
+        GetWindowText(hWnd, stringBuilder, 100);
         string text = stringBuilder.ToString();
         if (text == "Priderix" || text.EndsWith(": Priderix", StringComparison.InvariantCultureIgnoreCase))
         {
-            ApplicationRunningHelper.SetForegroundWindow(hWnd);
-            NativeMethods.PostMessage(hWnd, ApplicationRunningHelper.PriderixShowMessage, IntPtr.Zero, IntPtr.Zero);
-            ApplicationRunningHelper.alreadyRunningWindowFound = true;
+            SetForegroundWindow(hWnd);
+            NativeMethods.PostMessage(hWnd, PriderixShowMessage, IntPtr.Zero, IntPtr.Zero);
+            alreadyRunningWindowFound = true;
             return false;
         }
         return true;
