@@ -49,7 +49,7 @@ namespace WindowsPriderix
             ErrorMessageReporter.RegistredSources.Add(new AssemblyReportSource(System.Reflection.Assembly.GetExecutingAssembly()));
             // Registering for the Exception base type sends every unhandled exception to
             // NotifyException.
-            WindowsPriderix.Exceptions.UnhandledExceptionsReporter.AddIgnoredException(typeof(Exception), new UnhandledExceptionsReporter.IgnoredExceprionHandler(NotifyException));
+            UnhandledExceptionsReporter.AddIgnoredException(typeof(Exception), NotifyException);
             UnhandledExceptionsReporter.ExceptionHandlersRegistred = true;
 
             externalLinkHandlingConfiguration = new HardcodedExternalLinkHandlingConfiguration();
@@ -74,7 +74,7 @@ namespace WindowsPriderix
             };
             _sparkle.StartLoop(doInitialCheck: true);
 
-            PriderixIcon = Imaging.CreateBitmapSourceFromHIcon(WindowsPriderix.Properties.Resources.priderix.Handle, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            PriderixIcon = Imaging.CreateBitmapSourceFromHIcon(WindowsPriderix.Properties.Resources.priderix.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
             
             // Starts minimized only when launched with --startup and the user enabled minimized
             // start at login.
@@ -113,9 +113,9 @@ namespace WindowsPriderix
         {
             try
             { 
-                Process[] processesByName = Process.GetProcessesByName("outlook.exe");
-                Process[] processesByName2 = Process.GetProcessesByName("outlook");
-                if (processesByName.Length == 0 && processesByName2.Length == 0)
+                Process[] outlookExeProcesses = Process.GetProcessesByName("outlook.exe");
+                Process[] outlookProcesses = Process.GetProcessesByName("outlook");
+                if (outlookExeProcesses.Length == 0 && outlookProcesses.Length == 0)
                 {
                     Process.Start("outlook.exe");
                 }
@@ -147,13 +147,13 @@ namespace WindowsPriderix
             {
                 try
                 {
-                    File.WriteAllText(System.IO.Path.Combine(root, @".\Crash.log"), DateTime.Now.ToString("s") + "|" + e.ExceptionObject.ToString());
+                    File.WriteAllText(Path.Combine(root, @".\Crash.log"), DateTime.Now.ToString("s") + "|" + e.ExceptionObject.ToString());
                 }
                 catch
                 {
                 }
             };
-            Sparkle.LogFileName = System.IO.Path.Combine(root, "NetSparkle.log");
+            Sparkle.LogFileName = Path.Combine(root, "NetSparkle.log");
 
             loggingService = new LoggingService(typeof(App));
 
@@ -162,7 +162,7 @@ namespace WindowsPriderix
             if (args.Any(x => x.StartsWith("--type=")))
             {
                 var cacheFolder = Path.Combine(root, "Cache");
-                var result = XiliumBrowserService.InitWebCore(System.IO.Path.Combine(root, @"CEF.log"), cacheFolder, new ConfigurationService(new LoggingService(typeof(ConfigurationService))), args);
+                var result = XiliumBrowserService.InitWebCore(Path.Combine(root, @"CEF.log"), cacheFolder, new ConfigurationService(new LoggingService(typeof(ConfigurationService))), args);
                 // -1 means this process should go on as the browser host; any other value is the
                 // sub-process exit code.
                 if(result != -1)
@@ -182,16 +182,16 @@ namespace WindowsPriderix
                         {
                             // Moves the log and cache from the LocalApplicationData locations into
                             // the safe folder before CEF is started on them.
-                            var roamingAppDataFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-                            var oldLog = Path.Combine(roamingAppDataFolder, @"Priderix\CEF.log");
+                            var localAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                            var oldLog = Path.Combine(localAppDataFolder, @"Priderix\CEF.log");
                             var newLog = Path.Combine(root, @"CEF.log");
                             XiliumBrowserService.MigrateLogFile(oldLog, newLog);
 
-                            var oldCacheFolder = Path.Combine(roamingAppDataFolder, "PriderixCacheXl");
+                            var oldCacheFolder = Path.Combine(localAppDataFolder, "PriderixCacheXl");
                             var cacheFolder = Path.Combine(root, "Cache");
                             XiliumBrowserService.MigrateDirectory(oldCacheFolder, cacheFolder);
 
-                            var result = XiliumBrowserService.InitWebCore(System.IO.Path.Combine(root, @"CEF.log"), cacheFolder, new ConfigurationService(new LoggingService(typeof(ConfigurationService))), args);
+                            var result = XiliumBrowserService.InitWebCore(Path.Combine(root, @"CEF.log"), cacheFolder, new ConfigurationService(new LoggingService(typeof(ConfigurationService))), args);
                             if (result != -1)
                             {
                                 return result;
