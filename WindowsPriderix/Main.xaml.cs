@@ -253,12 +253,11 @@ namespace WindowsPriderix
             // SourceInitialized onward.
             RegisterHotKeys( );
 
-            int priderixShowMessage = ApplicationRunningHelper.PriderixShowMessage;
             // Another instance posts PriderixShowMessage to bring this window forward; only that
             // message is marked handled and all others pass through.
             HwndSourceHook hook = (IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) =>
                                   {
-                                      if( msg == priderixShowMessage )
+                                      if( msg == ApplicationRunningHelper.PriderixShowMessage )
                                       {
                                           helper.ShowWindow();
                                           handled = true;
@@ -468,29 +467,29 @@ namespace WindowsPriderix
             var showHidePriderixHotKeySubscription = helper.SetWindowHotKey(showHidePriderix, () => ToggleWindowVisibility(false));
             // Items[0] and Items[1] rely on the TrayMenu order in Main.xaml; the headers show the
             // current key combination.
-            var ShowHideMenuItem = (MenuItem) trayContextMenu.Items[0];
-            ShowHideMenuItem.Header = "Show/Hide (" + showHidePriderix + ")";
+            var showHideMenuItem = (MenuItem) trayContextMenu.Items[0];
+            showHideMenuItem.Header = "Show/Hide (" + showHidePriderix + ")";
 
             configurationService.ShowHidePriderixHotKeyChanged += (_1, _2) =>
                                                                 {
                                                                     helper.RemoveWindowHotKey(showHidePriderixHotKeySubscription);
                                                                     var newValue = configurationService.GetShowHidePriderixHotKey();
                                                                     showHidePriderixHotKeySubscription = helper.SetWindowHotKey(newValue, () => ToggleWindowVisibility(false));
-                                                                    ShowHideMenuItem.Header = "Show/Hide (" + newValue + ")";
+                                                                    showHideMenuItem.Header = "Show/Hide (" + newValue + ")";
                                                                 };
 
             // Setup QuickAddTask hotkey
             var quickAddTask = configurationService.GetQuickAddTaskHotKey();
             var quickAddTaskHotKeySubscription = helper.SetWindowHotKey(quickAddTask, QuickAddTask);
-            var QuickAddTaskMenuItem = (MenuItem) trayContextMenu.Items[1];
-            QuickAddTaskMenuItem.Header = "Quick Add Task (" + quickAddTask + ")";
+            var quickAddTaskMenuItem = (MenuItem) trayContextMenu.Items[1];
+            quickAddTaskMenuItem.Header = "Quick Add Task (" + quickAddTask + ")";
 
             configurationService.QuickAddTaskHotKeyChanged += (_1, _2) =>
                                                             {
                                                                 helper.RemoveWindowHotKey(quickAddTaskHotKeySubscription);
                                                                 var newValue = configurationService.GetQuickAddTaskHotKey();
                                                                 quickAddTaskHotKeySubscription = helper.SetWindowHotKey( newValue, () => QuickAddTask() );
-                                                                QuickAddTaskMenuItem.Header = "Quick Add Task (" + newValue + ")";
+                                                                quickAddTaskMenuItem.Header = "Quick Add Task (" + newValue + ")";
                                                             };
         }
 

@@ -55,7 +55,7 @@ namespace WindowsPriderix.Helpers
                 loggingService.LogError("Failed to register hot key {0} with combination {1} and key {2}, key combination already used", hotKey.Name, hotKey.ToString(), keyId);
             }
 
-            ThreadMessageEventHandler messageProcessor = (ref System.Windows.Interop.MSG msg, ref bool handled) =>
+            ThreadMessageEventHandler messageProcessor = (ref MSG msg, ref bool handled) =>
             {
                 // Only WM_HOTKEY messages not yet handled whose wParam equals this id are
                 // consumed; others pass through to the remaining processors.
@@ -75,16 +75,16 @@ namespace WindowsPriderix.Helpers
             return new HotKeySubscription
             {
                 HotKey = hotKey,
-                Key = keyId,
+                Id = keyId,
                 MessageProcessor = messageProcessor
             };
         }
-        public void RemoveWindowHotKey(HotKeySubscription showHidePriderixHotKeySubscription)
+        public void RemoveWindowHotKey(HotKeySubscription subscription)
         {
             IntPtr applicationHandle = new WindowInteropHelper(application.MainWindow).Handle;
-            NativeMethods.UnregisterHotKey(applicationHandle, showHidePriderixHotKeySubscription.Key);
-            ComponentDispatcher.ThreadPreprocessMessage -= showHidePriderixHotKeySubscription.MessageProcessor;
-            loggingService.LogInfo("Unregistered hot key {0} with combination {1} and key {2}", showHidePriderixHotKeySubscription.HotKey.Name, showHidePriderixHotKeySubscription.HotKey.ToString(), showHidePriderixHotKeySubscription.Key.ToString());
+            NativeMethods.UnregisterHotKey(applicationHandle, subscription.Id);
+            ComponentDispatcher.ThreadPreprocessMessage -= subscription.MessageProcessor;
+            loggingService.LogInfo("Unregistered hot key {0} with combination {1} and key {2}", subscription.HotKey.Name, subscription.HotKey.ToString(), subscription.Id.ToString());
         }
 
         /// <summary>
@@ -114,8 +114,8 @@ namespace WindowsPriderix.Helpers
 
             IntPtr mainWindowHandle = new WindowInteropHelper(application.MainWindow).Handle;
             // A minimised window has to be restored; a plain Show would leave it minimised.
-            var keepActive = application.MainWindow.WindowState == WindowState.Minimized ? NativeMethods.WindowShowStyle.Restore : NativeMethods.WindowShowStyle.Show;
-            NativeMethods.ShowWindow(mainWindowHandle, keepActive);
+            var showStyle = application.MainWindow.WindowState == WindowState.Minimized ? NativeMethods.WindowShowStyle.Restore : NativeMethods.WindowShowStyle.Show;
+            NativeMethods.ShowWindow(mainWindowHandle, showStyle);
             application.MainWindow.Show();
             application.MainWindow.UpdateLayout();
 
@@ -144,7 +144,7 @@ namespace WindowsPriderix.Helpers
         public class HotKeySubscription
         {
             public HotKey HotKey { get; set; }
-            public int Key { get; set; }
+            public int Id { get; set; }
             public ThreadMessageEventHandler MessageProcessor { get; set; }
         }
     }
