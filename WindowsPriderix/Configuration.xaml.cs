@@ -144,11 +144,9 @@ namespace WindowsPriderix
             // Must run before the named controls below are used, since they are null until then.
             InitializeComponent();
 
-            var currentShowHidePriderixHotKey = configuration.GetShowHidePriderixHotKey().ToString();
-            ShowHideTextBox.Text = currentShowHidePriderixHotKey;
+            ShowHideTextBox.Text = configuration.GetShowHidePriderixHotKey().ToString();
 
-            var currentQuickAddTaskHotKey = configuration.GetQuickAddTaskHotKey().ToString();
-            QuickAddTaskTextBox.Text = currentQuickAddTaskHotKey;
+            QuickAddTaskTextBox.Text = configuration.GetQuickAddTaskHotKey().ToString();
 
             // Changing the index from -1 raises SelectionChanged, so the handler runs and saves
             // this value once more.
@@ -229,7 +227,7 @@ namespace WindowsPriderix
         /// Runs on key-up. Releasing a modifier before the main key lands in the modifier check
         /// below and records nothing.
         /// </summary>
-        private void TextBox_PreviewKeyUp(TextBox previewTextBox, KeyEventArgs e, Func<ModifierKeys, Key, HotKey> SetHotKey)
+        private void TextBox_PreviewKeyUp(TextBox previewTextBox, KeyEventArgs e, Func<ModifierKeys, Key, HotKey> setHotKey)
         {
             e.Handled = true;
             var modifier = Keyboard.Modifiers;
@@ -259,7 +257,7 @@ namespace WindowsPriderix
             }
 
             // The delegate builds and saves the hot key before the text box shows it.
-            var newHotKey = SetHotKey(modifier, key);
+            var newHotKey = setHotKey(modifier, key);
 
             previewTextBox.Text = newHotKey.ToString();
             loggingService.LogInfo("Saved hot key {0} configuration with combination {1}", newHotKey.Name, newHotKey.ToString());
@@ -297,7 +295,7 @@ namespace WindowsPriderix
 
         private void CloseBehaviorComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            var selectedItem = (CloseBehavior) Enum.ToObject(typeof (MinimizeBehavior), CloseBehaviorComboBox.SelectedIndex);
+            var selectedItem = (CloseBehavior) Enum.ToObject(typeof(CloseBehavior), CloseBehaviorComboBox.SelectedIndex);
             configuration.SetCloseBehavior(selectedItem);
         }
 
@@ -311,8 +309,8 @@ namespace WindowsPriderix
 
         protected virtual void OnIsAlwaysOnTopChanged(bool isAlwaysOnTopNewValue)
         {
-            Action<bool> tempEvent = IsAlwaysOnTopChanged;
-            if (tempEvent != null) tempEvent(isAlwaysOnTopNewValue);
+            Action<bool> handler = IsAlwaysOnTopChanged;
+            if (handler != null) handler(isAlwaysOnTopNewValue);
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

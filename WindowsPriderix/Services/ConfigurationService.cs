@@ -25,24 +25,22 @@ namespace WindowsPriderix.Services
 
         public Uri GetStartupPriderixUri()
         {
-            var uri = new Uri("https://win.tasks.example/main?mini=1&native_app=win");
-            return uri;
+            return new Uri("https://win.tasks.example/main?mini=1&native_app=win");
         }
         public Uri GetHomeUri()
         {
-            var uri = new Uri("https://win.tasks.example/app?mini=1");
-            return uri;
+            return new Uri("https://win.tasks.example/app?mini=1");
         }
         public string GetCsrfCookieName()
         {
             return "csrf";
         }
 
-        public Services.ProxyType GetProxyType()
+        public ProxyType GetProxyType()
         {
-            return (Services.ProxyType)Properties.Settings.Default.ProxyType;
+            return (ProxyType)Properties.Settings.Default.ProxyType;
         }
-        public void SetProxyType(Services.ProxyType proxyType)
+        public void SetProxyType(ProxyType proxyType)
         {
             Properties.Settings.Default.ProxyType = (int)proxyType;
             SaveDefaultSettingsSafe();
@@ -78,12 +76,12 @@ namespace WindowsPriderix.Services
         /// </summary>
         public void SetStartupPriderixUri(Uri uri)
         {
-            var priderixHomeUri = GetStartupPriderixUri();
+            var startupUri = GetStartupPriderixUri();
             string outlookUid = string.Empty;
 
             if (uri != null)
             {
-                if (priderixHomeUri == null || uri.AbsoluteUri != priderixHomeUri.AbsoluteUri)
+                if (startupUri == null || uri.AbsoluteUri != startupUri.AbsoluteUri)
                 {
                     if (uri.AbsoluteUri.ToLower().Contains("tasks.example/app"))
                     {
@@ -100,13 +98,11 @@ namespace WindowsPriderix.Services
 
         public Uri GetPriderixWebsiteUri()
         {
-            var uri = new Uri("https://win.tasks.example");
-            return uri;
+            return new Uri("https://win.tasks.example");
         }
         public Uri GetLogoutPriderixUri(string csrfToken)
         {
-            var uri = new Uri("https://win.tasks.example/Users/logout?mini=1&csrf=" + csrfToken, UriKind.Absolute);
-            return uri;
+            return new Uri("https://win.tasks.example/Users/logout?mini=1&csrf=" + csrfToken, UriKind.Absolute);
         }
         public Uri GetErrorPageUri()
         {
@@ -192,7 +188,7 @@ namespace WindowsPriderix.Services
         [Obsolete]
         private MinimizeBehavior GetMinimizeBehavior()
         {
-            return (MinimizeBehavior)Enum.ToObject(typeof(Contracts.MinimizeBehavior), Properties.Settings.Default.MinimizeBehavior);
+            return (MinimizeBehavior)Enum.ToObject(typeof(MinimizeBehavior), Properties.Settings.Default.MinimizeBehavior);
         }
         [Obsolete]
         private void SetMinimizeBehavior(MinimizeBehavior minimizeBehavior)
@@ -347,19 +343,19 @@ namespace WindowsPriderix.Services
             }
         }
 
-        private void EnsureFileUnhidden(FileInfo fileInfo, System.Configuration.Configuration configPath)
+        private void EnsureFileUnhidden(FileInfo fileInfo, System.Configuration.Configuration config)
         {
             try
             {
                 if ((fileInfo.Attributes & FileAttributes.Hidden) == FileAttributes.Hidden)
                 {
-                    loggingService.LogWarn($"user.config at {configPath.FilePath} is hidden, trying to unhide it.");
+                    loggingService.LogWarn($"user.config at {config.FilePath} is hidden, trying to unhide it.");
 
                     FileAttributes attributes = fileInfo.Attributes;
                     attributes &= ~FileAttributes.Hidden;
-                    File.SetAttributes(configPath.FilePath, attributes);
+                    File.SetAttributes(config.FilePath, attributes);
 
-                    loggingService.LogInfo($"user.config at {configPath.FilePath} has been unhidden.");
+                    loggingService.LogInfo($"user.config at {config.FilePath} has been unhidden.");
                 }
             }
             catch (Exception ex)
@@ -367,15 +363,15 @@ namespace WindowsPriderix.Services
                 loggingService.LogException(ex, $"Error while unhiding user.config.");
             }
         }
-        private void EnsureFileNotReadOnly(FileInfo fileInfo, System.Configuration.Configuration configPath)
+        private void EnsureFileNotReadOnly(FileInfo fileInfo, System.Configuration.Configuration config)
         {
             try
             {
                 if (fileInfo.IsReadOnly)
                 {
-                    loggingService.LogWarn($"user.config at {configPath.FilePath} is read-only, trying to make it writable.");
+                    loggingService.LogWarn($"user.config at {config.FilePath} is read-only, trying to make it writable.");
                     fileInfo.IsReadOnly = false;
-                    loggingService.LogInfo($"user.config at {configPath.FilePath} set to writable.");
+                    loggingService.LogInfo($"user.config at {config.FilePath} set to writable.");
                 }
             }
             catch (Exception ex)
@@ -467,9 +463,8 @@ namespace WindowsPriderix.Services
         /// </summary>
         private static string GetStartupCommand()
         {
-            var assemblyLocation = Process.GetCurrentProcess().MainModule.FileName;
-            var startupCommand = "\"" + assemblyLocation + "\" --startup";
-            return startupCommand;
+            var executablePath = Process.GetCurrentProcess().MainModule.FileName;
+            return "\"" + executablePath + "\" --startup";
         }
 
         public event EventHandler ShowHidePriderixHotKeyChanged;
