@@ -257,14 +257,14 @@ namespace WindowsPriderix.Exceptions
             Dictionary<string,string> result = new Dictionary<string, string>();
             if (finalCollection != null)
             {
-                foreach (IReportPartSource parts1 in finalCollection)
+                foreach (IReportPartSource source in finalCollection)
                 {
                     // Read outside the try, so a source whose name getter throws stops the whole
                     // collection.
-                    string key = parts1.ReportPartSourceName;
+                    string key = source.ReportPartSourceName;
                     try
                     {
-                        string data = parts1.GetReportPart();
+                        string data = source.GetReportPart();
                         if (!string.IsNullOrEmpty(data))
                         {
                             // The name is the key: a later source with the same name overwrites an

@@ -7,7 +7,7 @@ namespace WindowsPriderix.Exceptions
     /// </summary>
     public class ExceptionDescription
     {
-        private readonly bool _Terminating;
+        private readonly bool _terminating;
 
         private readonly Exception _exceptionObject;
         
@@ -19,12 +19,12 @@ namespace WindowsPriderix.Exceptions
         /// Source is the event sender; Terminating tells whether the runtime is about to end the
         /// process.
         /// </summary>
-        public ExceptionDescription(object Source, Exception e, bool Terminating, bool Unhandled)
+        public ExceptionDescription(object source, Exception e, bool terminating, bool unhandled)
         {
-            _source = Source;
+            _source = source;
             _exceptionObject = e;
-            _Terminating = Terminating;
-            _unhandled = Unhandled;
+            _terminating = terminating;
+            _unhandled = unhandled;
         }
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace WindowsPriderix.Exceptions
         }
         public bool Terminating
         {
-            get { return _Terminating; }
+            get { return _terminating; }
         }
         public object Source
         {

@@ -40,7 +40,7 @@ namespace WindowsPriderix.Exceptions {
             if (exd.Source != null) {
                 // Takes the assembly of the sender's runtime type, so a subclass reports its own
                 // assembly.
-                System.Reflection.Assembly owner = System.Reflection.Assembly.GetAssembly(exd.Source.GetType());
+                Assembly owner = Assembly.GetAssembly(exd.Source.GetType());
                 sb.Append("Owner assembly:");
                 sb.AppendLine(owner.FullName);
             }
