@@ -33,7 +33,7 @@ namespace WindowsPriderix
             var rule = new EventWaitHandleAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), EventWaitHandleRights.FullControl, AccessControlType.Allow);
             var sec = new EventWaitHandleSecurity();
             sec.AddAccessRule(rule);
-            _event = new EventWaitHandle(false, EventResetMode.AutoReset, EventName, out bool result, sec);
+            _event = new EventWaitHandle(false, EventResetMode.AutoReset, EventName, out _, sec);
         }
 
         public static ProcessConnectivity Instance => _instance ?? (_instance = new ProcessConnectivity());
@@ -44,9 +44,9 @@ namespace WindowsPriderix
             {
                 _syncro.WaitOne();
                 using (var memView = _file.CreateViewStream())
-                using (var w = new BinaryWriter(memView))
+                using (var writer = new BinaryWriter(memView))
                 {
-                    w.Write(data);
+                    writer.Write(data);
                 }
                 _event.Set();
             }
@@ -93,10 +93,10 @@ namespace WindowsPriderix
             {
                 _syncro.WaitOne();
                 using (var memView = _file.CreateViewStream())
-                using (var w = new BinaryReader(memView))
+                using (var reader = new BinaryReader(memView))
                 {
-                    var s = w.ReadString();
-                    var s1 = w.ReadString();
+                    var s = reader.ReadString();
+                    var s1 = reader.ReadString();
                     return string.IsNullOrEmpty(s) ? s1 : s;
                 }
             }

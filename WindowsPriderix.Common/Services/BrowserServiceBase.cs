@@ -21,7 +21,7 @@ namespace WindowsPriderix.Services
 
         private readonly Func<IChildWindow> _getChildWindow;
         private readonly ILoggingService _loggingService;
-        private OutlookJson outlookDataToProcess;
+        private OutlookJson _outlookDataToProcess;
 
         #region Events
 
@@ -84,13 +84,12 @@ namespace WindowsPriderix.Services
 
         private void CreateBrowserInstance(Uri startupUri)
         {
-            var browser = _browser;
-            browser.BrowserTitleReceived += (s, e) => // Windows Title
+            _browser.BrowserTitleReceived += (s, e) => // Windows Title
             {
                 TitleChanged?.Invoke(this, new BrowserTitleChangedEventArgs(_browser.Title));
             };
-            browser.BrowserOpenExternalLink += OnBrowserOpenExternalLink; // new tab links
-            browser.BrowserBeginNavigation += (s, e) =>
+            _browser.BrowserOpenExternalLink += OnBrowserOpenExternalLink; // new tab links
+            _browser.BrowserBeginNavigation += (s, e) =>
             {
                 _loggingService.LogInfo("BrowserBeginNavigation Url {0} frame {1}", e.Url, e.FrameName);
                 var uri = e.Url;
@@ -98,7 +97,7 @@ namespace WindowsPriderix.Services
                 {
                     if (!AutoOpenMailApp)
                     {
-                        browser.LoadURL(browser.Source.ToString());
+                        _browser.LoadURL(_browser.Source.ToString());
                     }
                     else
                     {
@@ -107,13 +106,13 @@ namespace WindowsPriderix.Services
                     }
                 }
             };
-            browser.BrowserDomReady += (s, e) =>
+            _browser.BrowserDomReady += (s, e) =>
             {
                 _loggingService.LogInfo("BrowserDomReady {0}", _browser.Source.ToString());
                 AddressChanged?.Invoke(this, new BrowserAddressChangesEventArgs(_browser.Source));
 
                 //Outlook
-                if (outlookDataToProcess != null)
+                if (_outlookDataToProcess != null)
                 {
                     Task.Factory
                     .StartNew(() =>
@@ -122,9 +121,9 @@ namespace WindowsPriderix.Services
                     })
                     .ContinueWith(_ =>
                     {
-                        if (outlookDataToProcess != null)
+                        if (_outlookDataToProcess != null)
                         {
-                            AddItem(outlookDataToProcess);
+                            AddItem(_outlookDataToProcess);
                         }
                     }, TaskScheduler.FromCurrentSynchronizationContext());
                 }
@@ -229,30 +228,30 @@ namespace WindowsPriderix.Services
             _loggingService.LogInfo("Deleting all cookies");
         }
 
-        public void ShowItem(OutlookJson myJson)
+        public void ShowItem(OutlookJson outlookJson)
         {
             if (!_browser.IsLive)
             {
                 return;
             }
-            object[] args = { JSONHelper.Serialize(myJson) };
+            object[] args = { JSONHelper.Serialize(outlookJson) };
             _loggingService.LogInfo("Send script (setOutlookEmail)");
             _browser.ExecuteJs("setOutlookEmail", args);
             _loggingService.LogInfo("Script completed");
         }
 
-        public void AddItem(OutlookJson myJson)
+        public void AddItem(OutlookJson outlookJson)
         {
             if (!_browser.IsLive)
             {
-                outlookDataToProcess = myJson;
+                _outlookDataToProcess = outlookJson;
                 return;
             }
-            object[] args = { JSONHelper.Serialize(myJson) };
+            object[] args = { JSONHelper.Serialize(outlookJson) };
             _loggingService.LogInfo("Send script(addOutlookEmail)");
             _browser.ExecuteJs("addOutlookEmail", args);
             _loggingService.LogInfo("Script completed");
-            outlookDataToProcess = null;
+            _outlookDataToProcess = null;
         }
 
         public Uri GetLocation() => _browser.Source;
