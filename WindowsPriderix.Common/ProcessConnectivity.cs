@@ -95,9 +95,9 @@ namespace WindowsPriderix
                 using (var memView = _file.CreateViewStream())
                 using (var reader = new BinaryReader(memView))
                 {
-                    var s = reader.ReadString();
-                    var s1 = reader.ReadString();
-                    return string.IsNullOrEmpty(s) ? s1 : s;
+                    var first = reader.ReadString();
+                    var second = reader.ReadString();
+                    return string.IsNullOrEmpty(first) ? second : first;
                 }
             }
             finally

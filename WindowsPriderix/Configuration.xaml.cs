@@ -290,7 +290,7 @@ namespace WindowsPriderix
 
         private void TextBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            ((TextBox) sender).Background = new SolidColorBrush(Color.FromRgb(255, 255, 255));
+            ((TextBox) sender).Background = new SolidColorBrush(Colors.White);
         }
 
         private void CloseBehaviorComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
